@@ -515,6 +515,7 @@ namespace ASCOM.VALVORIX
                 else
                 {
                     Dll.closeCamera("");
+                    C_Connected = false;
                     FS.Visible = false;
                 }
             }
