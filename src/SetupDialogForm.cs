@@ -99,7 +99,7 @@ namespace ASCOM.VALVORIX
             checkBoxTEC.Location = new Point(8, 110);
             checkBoxTEC.Name = "checkBoxTEC";
             checkBoxTEC.Size = new Size(320, 20);
-            checkBoxTEC.Text = "TEC protect (cooler power at most 80%)";
+            checkBoxTEC.Text = "TEC protect (limit cooler power)";
 
             checkBoxClamp.Location = new Point(8, 132);
             checkBoxClamp.Name = "checkBoxClamp";

@@ -108,11 +108,12 @@ public class CameraTests : IDisposable
     {
         Save("Gain", "33");
         Save("ReadoutSpeed", "2");
+        camera.Connected = true;
         string shown = "";
         Thread user = Answer(f => f is SetupDialogForm, f =>
         {
             SetupDialogForm d = (SetupDialogForm)f;
-            shown = d.trackBarGain.Value + " " + d.labelGainNum.Text + " " + d.radioButtonSlowSpeed.Checked + " " + d.checkBoxOnly.Enabled;
+            shown = d.label1.Text + " " + d.trackBarGain.Value + " " + d.labelGainNum.Text + " " + d.radioButtonSlowSpeed.Checked + " " + d.checkBoxOnly.Enabled;
             d.trackBarGain.Value = 40;
             shown += " " + d.labelGainNum.Text;
             d.checkBoxTEC.Checked = true;
@@ -121,7 +122,8 @@ public class CameraTests : IDisposable
         });
         camera.SetupDialog();
         Assert.True(user.Join(5000));
-        Assert.Equal("33 33 True True 40", shown);
+        // Connected, the settings read only at connect are locked; the firmware code is 0x21, 0, 4.
+        Assert.Equal("Ver2.1 FW:2-1-4 33 33 True False 40", shown);
         Assert.Equal("40", Saved("Gain"));
         Assert.Equal("true", Saved("TECProtect"));
         Assert.Equal("1", Saved("ReadoutSpeed"));
@@ -281,10 +283,10 @@ public class CameraTests : IDisposable
         Assert.Equal(0, camera.CoolerPower);
         Assert.Equal("1", Saved("ReadoutSpeed"));
         Assert.False(Common.FastSettingChanged);
-        camera.CCDTemperature.ToString();
+        double second = camera.CCDTemperature;
         // TECProtect caps the cooler's PWM at 200 of 255.
         Assert.Equal(200 / 255.0 * 100.0 + 0.5, camera.CoolerPower, 6);
-        Assert.True(camera.CCDTemperature < first);
+        Assert.True(second < first);
     }
 
     [Fact]
