@@ -99,7 +99,7 @@ namespace Example
                 case "abort": camera.AbortExposure(); Console.WriteLine("abort sent"); break;
                 case "state": Console.WriteLine("{0}, image ready {1}", camera.CameraState, camera.ImageReady); break;
                 case "image":
-                    while (!camera.ImageReady)
+                    while (!camera.ImageReady && camera.CameraState != CameraStates.cameraIdle)
                     {
                         Application.DoEvents();
                         Thread.Sleep(10);
@@ -111,6 +111,7 @@ namespace Example
                         image[0, 0], image[0, 1], image[0, 2]);
                     break;
                 case "settemp": camera.SetCCDTemperature = double.Parse(w[1]); Console.WriteLine("target " + camera.SetCCDTemperature); break;
+                case "cooler": camera.CoolerOn = w[1] == "on"; Console.WriteLine("cooler on: " + camera.CoolerOn); break;
                 case "temp": Console.WriteLine("{0:F2} C, cooler {1:F1} %", camera.CCDTemperature, camera.CoolerPower); break;
                 case "guide":
                     GuideDirections d = (GuideDirections)Enum.Parse(typeof(GuideDirections), "guide" + w[1], true);

@@ -179,8 +179,8 @@ namespace ASCOM.VALVORIX
         private const double C_PixelSizeX = 5.12;
         private const double C_PixelSizeY = 5.12;
         /// <summary>
-        /// Fixed device name used for open, cooling and stop calls. reg.devname is set to the same
-        /// value in Exposure.
+        /// Fixed device name used for open, cooling, guide and stop calls. reg.devname is set to the
+        /// same value in Exposure.
         /// </summary>
         private const string DevName = "VALVORIX-0";
         private uint P_Size;
@@ -310,12 +310,11 @@ namespace ASCOM.VALVORIX
                 {
                     if (C_CameraState != CameraStates.cameraReading && C_CameraState != CameraStates.cameraWaiting && C_CameraState != CameraStates.cameraDownload)
                     {
-                        // This is the only place the cooler is driven. CoolerOn is stored but not
-                        // consulted, and MaxPWM is 200 when TECProtect is set.
-                        Dll.C_TempControl(DevName, C_TargetTemp, C_MaxPWM, currentTemp, currentPWM);
-                        // PWM 0..255 maps to percent; the +0.5 adds half a percent, so PWM 255
-                        // reports 100.5 and PWM 0 reports 0.5.
-                        C_CoolerPower = currentPWM[0] / 255.0 * 100.0 + 0.5;
+                        // This is the only place the cooler is driven. With CoolerOn false a
+                        // MaxPWM of 0 holds it off; MaxPWM is 200 when TECProtect is set.
+                        Dll.C_TempControl(DevName, C_TargetTemp, C_CoolerOn ? C_MaxPWM : (byte)0, currentTemp, currentPWM);
+                        // PWM 0..255 maps to percent, rounded to a whole percent.
+                        C_CoolerPower = (int)(currentPWM[0] / 255.0 * 100.0 + 0.5);
                         C_CCDTEMP = currentTemp[0];
                     }
                 }
@@ -586,7 +585,11 @@ namespace ASCOM.VALVORIX
             get
             {
                 if (!C_Connected) throw new Exception("The method or operation is not implemented.");
-                while (C_ImageReady == false) Thread.Sleep(20);
+                // An idle camera with no image ready has had no exposure, or it was aborted.
+                while (C_ImageReady == false && C_CameraState != CameraStates.cameraIdle) Thread.Sleep(20);
+                if (!C_ImageReady) throw new Exception("No image is ready.");
+                // Converts a copy, so the raw read-out stays for the next read of this exposure.
+                byte[] ImgData = (byte[])this.ImgData.Clone();
                 // The conversion is chosen by BinY outside focus mode and by BinX in focus mode.
                 // LineSize is the unbinned line width of 3328 divided by the bin factor. If no
                 // branch matches, LineSize stays 0 and the row stride collapses.
@@ -704,8 +707,8 @@ namespace ASCOM.VALVORIX
         }
 
         /// <summary>
-        /// Same conversion and copy as ImageArray. Both call the in-place conversion on ImgData, so
-        /// reading both for one exposure converts the buffer twice.
+        /// Same conversion and copy as ImageArray. Both convert a copy of ImgData, so either can be
+        /// read any number of times for one exposure.
         /// </summary>
         public object ImageArrayVariant
         {
@@ -713,7 +716,11 @@ namespace ASCOM.VALVORIX
             {
                 #region getting data
                 if (!C_Connected) throw new Exception("The method or operation is not implemented.");
-                while (C_ImageReady == false) Thread.Sleep(20);
+                // An idle camera with no image ready has had no exposure, or it was aborted.
+                while (C_ImageReady == false && C_CameraState != CameraStates.cameraIdle) Thread.Sleep(20);
+                if (!C_ImageReady) throw new Exception("No image is ready.");
+                // Converts a copy, so the raw read-out stays for the next read of this exposure.
+                byte[] ImgData = (byte[])this.ImgData.Clone();
                 int LineSize = 0;
                 if (C_BinY == 1 && !Common.isFocusMode)
                 {
@@ -932,13 +939,13 @@ namespace ASCOM.VALVORIX
             C_isPulseGuiding = true;
             // Guide codes are bit flags: East 1, North 2, South 4, West 8.
             if (Direction == GuideDirections.guideNorth)
-                Dll.setBioCCDGuider_INT(reg.devname, 2, msec);
+                Dll.setBioCCDGuider_INT(DevName, 2, msec);
             if (Direction == GuideDirections.guideSouth)
-                Dll.setBioCCDGuider_INT(reg.devname, 4, msec);
+                Dll.setBioCCDGuider_INT(DevName, 4, msec);
             if (Direction == GuideDirections.guideEast)
-                Dll.setBioCCDGuider_INT(reg.devname, 1, msec);
+                Dll.setBioCCDGuider_INT(DevName, 1, msec);
             if (Direction == GuideDirections.guideWest)
-                Dll.setBioCCDGuider_INT(reg.devname, 8, msec);
+                Dll.setBioCCDGuider_INT(DevName, 8, msec);
             //THIS IS A SYNCRONOUS METHOD, simulate it with a Wait.
             System.Threading.Thread.Sleep(Duration);
             C_isPulseGuiding = false;
@@ -1019,9 +1026,12 @@ namespace ASCOM.VALVORIX
             if (!C_Connected) F.checkLimitBIN.Enabled = true;
             else F.checkLimitBIN.Enabled = false;
             F.label1.Text = ASCOMDriverVersion + " FW:" + FirmwareVersion;
-            // Every value is written back after the dialog closes, whatever button was used to
-            // close it.
-            F.ShowDialog();
+            // Values are written back only when the dialog is closed with OK.
+            if (F.ShowDialog() != DialogResult.OK)
+            {
+                F.Dispose();
+                return;
+            }
             P.WriteValue(s_csDriverID, "Gain", F.trackBarGain.Value.ToString(), "");
             P.WriteValue(s_csDriverID, "Offset", F.trackBarOffset.Value.ToString(), "");
             if (F.checkBoxTEC.Checked.ToString() == "False")
@@ -1051,6 +1061,7 @@ namespace ASCOM.VALVORIX
             if (F.radioButtonHighSpeed.Checked) P.WriteValue(s_csDriverID, "ReadoutSpeed", "1", "");
             if (F.radioButtonNormalSpeed.Checked) P.WriteValue(s_csDriverID, "ReadoutSpeed", "0", "");
             if (F.radioButtonSlowSpeed.Checked) P.WriteValue(s_csDriverID, "ReadoutSpeed", "2", "");
+            F.Dispose();
 
             Common.C_Gain = Convert.ToByte(P.GetValue(s_csDriverID, "Gain", ""));
             Common.C_Offset = Convert.ToByte(P.GetValue(s_csDriverID, "Offset", ""));
@@ -1181,7 +1192,6 @@ namespace ASCOM.VALVORIX
         public void Exposure(int Duration)
         {
             // Initial
-            ChangeStartValue(C_BinX);
             reg.devname = DevName;
             reg.Gain = Common.C_Gain;
             FS.label4.Text = reg.Gain.ToString();
@@ -1218,6 +1228,8 @@ namespace ASCOM.VALVORIX
                     }
                 }
             }
+            // After the switch above, so the offsets are those of the mode this exposure runs in.
+            ChangeStartValue(C_BinX);
 
             // Only full frames are supported outside focus mode. A subframe is rejected by marking
             // the image wrong and ready, then returning without touching the camera.
@@ -1227,8 +1239,8 @@ namespace ASCOM.VALVORIX
                 {
                     MessageBox.Show("Not support the mode,please click Begin Focus button");
                     isWrongFocus = true;
-                    C_CameraState = CameraStates.cameraIdle;
                     C_ImageReady = true;
+                    C_CameraState = CameraStates.cameraIdle;
                     return;
                 }
                 reg.LineSize = 3328;
@@ -1250,8 +1262,8 @@ namespace ASCOM.VALVORIX
                 {
                     MessageBox.Show("Not support subframe mode,please use Focus Mode");
                     isWrongFocus = true;
-                    C_CameraState = CameraStates.cameraIdle;
                     C_ImageReady = true;
+                    C_CameraState = CameraStates.cameraIdle;
                     return;
                 }
                 reg.LineSize = 3328;
@@ -1269,8 +1281,8 @@ namespace ASCOM.VALVORIX
                 {
                     MessageBox.Show("Not support subframe mode,please use Focus Mode");
                     isWrongFocus = true;
-                    C_CameraState = CameraStates.cameraIdle;
                     C_ImageReady = true;
+                    C_CameraState = CameraStates.cameraIdle;
                     return;
                 }
                 reg.LineSize = 3328;
@@ -1442,10 +1454,10 @@ namespace ASCOM.VALVORIX
                 }
                 FS.progressBarDownload.Value = FS.progressBarDownload.Maximum;
             }
-            // Returning to idle and then raising C_ImageReady unblocks both the image getters and
-            // the next StartExposure.
-            C_CameraState = CameraStates.cameraIdle;
+            // C_ImageReady is raised before the return to idle unblocks the next StartExposure,
+            // so that StartExposure's clearing of it comes last.
             C_ImageReady = true;
+            C_CameraState = CameraStates.cameraIdle;
         }
 
         public int StartX
@@ -1493,8 +1505,7 @@ namespace ASCOM.VALVORIX
             {
                 Dll.sendAbortCapture(DevName);
                 // Thread.Abort stops Exposure mid-way, so C_ImageReady is never set for this
-                // exposure. Any reader blocked in ImageArray keeps waiting until a later exposure
-                // finishes.
+                // exposure. A reader waiting in ImageArray fails once the camera is idle.
                 thread.Abort();
                 C_CameraState = CameraStates.cameraIdle;
             }

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ASCOM.Helper;
 using ASCOM.Interface;
@@ -55,6 +57,10 @@ public class CameraTests : IDisposable
     {
         return 2 * b * x + 8 * b * y + 5 * (b - 1);
     }
+
+    // What the camera stand-in's guide port last received.
+    [DllImport("bioCCDDLL.dll")]
+    static extern byte guiderLastCommand();
 
     static Focus FastSetting()
     {
@@ -180,6 +186,8 @@ public class CameraTests : IDisposable
             Assert.Equal(CameraStates.cameraIdle, camera.CameraState);
         }
         Assert.Equal(0.1, camera.LastExposureDuration);
+        // A second read of the same exposure, through the other getter, gives the same image.
+        Assert.Equal(Binned(7, 5, 4), ((int[,])camera.ImageArrayVariant)[7, 5]);
     }
 
     [Fact]
@@ -247,6 +255,14 @@ public class CameraTests : IDisposable
         Assert.Equal(Binned(60, 220, 2), image[10, 20]);
         Frame(2, 0, 0, 1664, 2320);
         Assert.False(Common.isFocusMode);
+
+        // With EffectiveAreaOnly, the switched exposure takes focus mode's margins: 54 columns,
+        // and 28 rows through SKIP_TOP.
+        camera.Connected = false;
+        Save("EffectiveAreaOnly", "true");
+        camera.Connected = true;
+        image = Frame(1, 100, 400, 200, 120);
+        Assert.Equal(Binned((100 + 54 + 5) / 2, (400 + 28 + 7) / 2, 2), image[5, 7]);
     }
 
     [Fact]
@@ -270,6 +286,7 @@ public class CameraTests : IDisposable
         camera.AbortExposure();
         Assert.Equal(CameraStates.cameraIdle, camera.CameraState);
         Assert.False(camera.ImageReady);
+        Assert.ThrowsAny<Exception>(() => Task.Run(() => camera.ImageArray).Wait(5000));
     }
 
     [Fact]
@@ -278,6 +295,7 @@ public class CameraTests : IDisposable
         Save("TECProtect", "true");
         camera.Connected = true;
         camera.SetCCDTemperature = -30;
+        camera.CoolerOn = true;
         FastSetting().buttonSpeed.PerformClick();
         double first = camera.CCDTemperature;
         Assert.Equal(0, camera.CoolerPower);
@@ -285,7 +303,7 @@ public class CameraTests : IDisposable
         Assert.False(Common.FastSettingChanged);
         double second = camera.CCDTemperature;
         // TECProtect caps the cooler's PWM at 200 of 255.
-        Assert.Equal(200 / 255.0 * 100.0 + 0.5, camera.CoolerPower, 6);
+        Assert.Equal(78, camera.CoolerPower);
         Assert.True(second < first);
     }
 
@@ -299,6 +317,7 @@ public class CameraTests : IDisposable
         Assert.True(camera.IsPulseGuiding);
         Assert.True(guide.Join(2000));
         Assert.False(camera.IsPulseGuiding);
+        Assert.Equal(2, guiderLastCommand());
     }
 
     [Fact]
