@@ -634,13 +634,7 @@ namespace ASCOM.VALVORIX
                 // Transfer data
                 unsafe
                 {
-                    int posi1 = 0, posi2 = 0;
-                    // Despite the x2 names, these hold plain pixel counts; the byte factor of 2 is
-                    // applied wherever posi1 is advanced.
-                    int LineSizex2 = LineSize; //Line width(line is short int; one data needs 2 byte)
-                    int numYx2 = C_NumY; //Height
-                    int numXx2 = C_NumX; //Width
-                    int numYtopbottomx2 = C_NumY;
+                    int posi1 = 0;
                     int displayStartX = C_StandardStartX, displayStartY;
                     if (Common.isFocusMode)
                         displayStartY = 0;
@@ -650,7 +644,7 @@ namespace ASCOM.VALVORIX
                     // Skips whole rows above the subframe, 2 bytes per pixel. In focus mode no
                     // rows are skipped, because SKIP_TOP already dropped them at readout.
                     for (int i = 0; i < displayStartY; i++)
-                        posi1 += LineSizex2 * 2;
+                        posi1 += LineSize * 2;
 
                     for (int i = 0; i < C_NumY; i++)
                     {
@@ -658,18 +652,17 @@ namespace ASCOM.VALVORIX
                         // then advances by the rest of LineSize, so every row starts exactly
                         // LineSize * 2 bytes after the previous one.
                         posi1 += displayStartX * 2;
-                        for (int j = 0; j < numXx2; j++)
+                        for (int j = 0; j < C_NumX; j++)
                         {
                             // Pixels are 16-bit little-endian: low byte first, high byte times
                             // 256. For bytes 0x34, 0x12 the value is 0x34 + 0x12 * 256 = 4660.
                             b[j, i] = ImgData[posi1] + ImgData[posi1 + 1] * 256;
                             posi1 += 2;
-                            posi2++;
                         }
                         // Jumps over the pixels to the right of the subframe. This is only correct
                         // while displayStartX + NumX <= LineSize; otherwise the offset goes
                         // backwards and rows overlap.
-                        posi1 += (LineSizex2 - displayStartX - numXx2) * 2;
+                        posi1 += (LineSize - displayStartX - C_NumX) * 2;
                     }
 
                     if (Common.isFocusMode)
@@ -681,13 +674,13 @@ namespace ASCOM.VALVORIX
                         {
                             b[i, 0] = 0;
                             b[i, 1] = 0;
-                            b[i, numYx2 - 1] = 0;
-                            b[i, numYx2 - 2] = 0;
+                            b[i, C_NumY - 1] = 0;
+                            b[i, C_NumY - 2] = 0;
                         }
                         for (int i = 0; i < C_NumY; i++)
                         {
                             b[0, i] = 0;
-                            b[numXx2 - 1, i] = 0;
+                            b[C_NumX - 1, i] = 0;
                         }
                     }
 
@@ -757,12 +750,8 @@ namespace ASCOM.VALVORIX
                 // Transfer data
                 unsafe
                 {
-                    int posi1 = 0, posi2 = 0;
+                    int posi1 = 0;
 
-                    int LineSizex2 = LineSize; //Line width(line is short int; one data needs 2 byte)
-                    int numYx2 = C_NumY; //Height
-                    int numXx2 = C_NumX; //Width
-                    int numYtopbottomx2 = C_NumY;
                     int displayStartX = C_StandardStartX, displayStartY;
                     if (Common.isFocusMode)
                         displayStartY = 0;
@@ -770,18 +759,17 @@ namespace ASCOM.VALVORIX
                         displayStartY = C_StandardStartY;
 
                     for (int i = 0; i < displayStartY; i++)
-                        posi1 += LineSizex2 * 2;
+                        posi1 += LineSize * 2;
 
                     for (int i = 0; i < C_NumY; i++)
                     {
                         posi1 += displayStartX * 2;
-                        for (int j = 0; j < numXx2; j++)
+                        for (int j = 0; j < C_NumX; j++)
                         {
                             b[j, i] = ImgData[posi1] + ImgData[posi1 + 1] * 256;
                             posi1 += 2;
-                            posi2++;
                         }
-                        posi1 += (LineSizex2 - displayStartX - numXx2) * 2;
+                        posi1 += (LineSize - displayStartX - C_NumX) * 2;
                     }
 
                     if (Common.isFocusMode)
@@ -790,13 +778,13 @@ namespace ASCOM.VALVORIX
                         {
                             b[i, 0] = 0;
                             b[i, 1] = 0;
-                            b[i, numYx2 - 1] = 0;
-                            b[i, numYx2 - 2] = 0;
+                            b[i, C_NumY - 1] = 0;
+                            b[i, C_NumY - 2] = 0;
                         }
                         for (int i = 0; i < C_NumY; i++)
                         {
                             b[0, i] = 0;
-                            b[numXx2 - 1, i] = 0;
+                            b[C_NumX - 1, i] = 0;
                         }
                     }
                 }
