@@ -1381,8 +1381,7 @@ namespace ASCOM.VALVORIX
                     while (dTime < reg.Exptime - 4000 && !onForceStop)
                     {
                         Thread.Sleep(10);
-                        // DateTime ticks are 100 ns, so dividing by 10000 gives milliseconds.
-                        dTime = (int)((DateTime.Now.Ticks - startTime.Ticks) / 10000);
+                        dTime = (int)((DateTime.Now.Ticks - startTime.Ticks) / TimeSpan.TicksPerMillisecond);
                     }
                 }
                 // Reset here so that a StopExposure only cuts short the exposure it was sent
@@ -1393,12 +1392,9 @@ namespace ASCOM.VALVORIX
                 threadDownload = new Thread(() => Download());
                 threadDownload.Start();
                 Posi[0] = 0;
-                int posit;
-                // Busy-waits until the download thread ends. Reading Posi[0] here has no effect in
-                // this branch; it only feeds the progress bar in the other branch.
+                // Busy-waits until the download thread ends.
                 while (threadDownload.ThreadState == ThreadState.Running)
                 {
-                    posit = (int)Posi[0];
                     Thread.Sleep(20);
                 }
             }
@@ -1422,7 +1418,7 @@ namespace ASCOM.VALVORIX
                         // The progress bar is a Windows Forms control updated from the exposure
                         // thread, not from its UI thread.
                         FS.progressBarExpTime.Value = dTime;
-                        dTime = (int)((DateTime.Now.Ticks - startTime.Ticks) / 10000);
+                        dTime = (int)((DateTime.Now.Ticks - startTime.Ticks) / TimeSpan.TicksPerMillisecond);
                     }
                 }
                 FS.progressBarExpTime.Value = FS.progressBarExpTime.Maximum;
