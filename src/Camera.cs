@@ -192,7 +192,7 @@ namespace ASCOM.VALVORIX
         string FirmwareVersion = "unknown";
         string ASCOMDriverVersion = "Ver2.1";
         
-        int seconds = 0;
+        int temperaturePolls = 0;
         bool isSubFrame = false;
         bool isWrongFocus = false;
         Thread thread;
@@ -305,8 +305,8 @@ namespace ASCOM.VALVORIX
                 // The cooler loop runs on every second call of this getter, so polling frequency
                 // sets the control rate. It is never called during exposure readout or download,
                 // so USB traffic does not interfere with the read.
-                seconds++;
-                if (seconds % 2 == 0)
+                temperaturePolls++;
+                if (temperaturePolls % 2 == 0)
                 {
                     if (C_CameraState != CameraStates.cameraReading && C_CameraState != CameraStates.cameraWaiting && C_CameraState != CameraStates.cameraDownload)
                     {
@@ -415,11 +415,11 @@ namespace ASCOM.VALVORIX
                         P.DeviceTypeV = "Camera";
 
                         // Firmware version
-                        byte[] buffer1 = new byte[10];
-                        Dll.C_getCameraCode(DevName, buffer1);
+                        byte[] cameraCode = new byte[10];
+                        Dll.C_getCameraCode(DevName, cameraCode);
                         // Version reads as the high nibble, low nibble, then byte 2 of the camera
-                        // code. For example, buffer1[0] = 0x35 and buffer1[2] = 7 give "3-5-7".
-                        FirmwareVersion = (buffer1[0] >> 4).ToString() + "-" + (buffer1[0] & 0x0F).ToString() + "-" + buffer1[2].ToString();
+                        // code. For example, cameraCode[0] = 0x35 and cameraCode[2] = 7 give "3-5-7".
+                        FirmwareVersion = (cameraCode[0] >> 4).ToString() + "-" + (cameraCode[0] & 0x0F).ToString() + "-" + cameraCode[2].ToString();
 
                         // First Camera setting
                          if (P.GetValue(s_csDriverID, "Gain", "") == "") P.WriteValue(s_csDriverID, "Gain", "20", "");
@@ -1097,7 +1097,7 @@ namespace ASCOM.VALVORIX
             {
                 // Converts seconds to milliseconds, truncated: 1.5 s becomes 1500 ms. reg.Exptime
                 // holds this value.
-                int s = (int)(Duration * 1000.0);
+                int milliseconds = (int)(Duration * 1000.0);
                 if (C_BinX == 3)
                 {
                     MessageBox.Show("Not Support!");
@@ -1112,7 +1112,7 @@ namespace ASCOM.VALVORIX
                     C_CameraState = CameraStates.cameraExposing;
                     // The exposure runs on a worker thread so StartExposure returns at once, as
                     // asynchronous clients expect. AbortExposure kills this thread.
-                    thread = new Thread(() => Exposure(s));
+                    thread = new Thread(() => Exposure(milliseconds));
                     thread.Start();
                     C_LastExposureDuration = Duration;
                 }

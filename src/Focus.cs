@@ -80,7 +80,7 @@ namespace ASCOM.VALVORIX
             progressBarExpTime.Size = new Size(136, 10);
             progressBarExpTime.Style = ProgressBarStyle.Continuous;
             progressBarExpTime.TabIndex = 7;
-            progressBarExpTime.Click += new EventHandler(progressBar1_Click);
+            progressBarExpTime.Click += new EventHandler(progressBarExpTime_Click);
 
             progressBarDownload.Location = new Point(0, 74);
             progressBarDownload.Name = "progressBarDownload";
@@ -164,7 +164,7 @@ namespace ASCOM.VALVORIX
 
         }
 
-		private void progressBar1_Click(object sender, EventArgs e)
+		private void progressBarExpTime_Click(object sender, EventArgs e)
 		{
 
 		}
