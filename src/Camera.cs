@@ -1003,8 +1003,8 @@ namespace ASCOM.VALVORIX
             else
                 F.checkSubFrameToFocusMode.Checked = true;
 
-            F.labelGainNum.Text = P.GetValue(s_csDriverID, "Gain", "").ToString();
-            F.labelOffsetNum.Text = P.GetValue(s_csDriverID, "Offset", "").ToString();
+            F.labelGainNum.Text = P.GetValue(s_csDriverID, "Gain", "");
+            F.labelOffsetNum.Text = P.GetValue(s_csDriverID, "Offset", "");
             // These three settings are applied only in Connected, so they can only be changed
             // while disconnected.
             if (!C_Connected) F.checkBoxOnly.Enabled = true;
@@ -1022,27 +1022,27 @@ namespace ASCOM.VALVORIX
             }
             P.WriteValue(s_csDriverID, "Gain", F.trackBarGain.Value.ToString(), "");
             P.WriteValue(s_csDriverID, "Offset", F.trackBarOffset.Value.ToString(), "");
-            if (F.checkBoxTEC.Checked.ToString() == "False")
+            if (!F.checkBoxTEC.Checked)
                 P.WriteValue(s_csDriverID, "TECProtect", "false", "");
             else
                 P.WriteValue(s_csDriverID, "TECProtect", "true", "");
-            if (F.checkBoxClamp.Checked.ToString() == "False")
+            if (!F.checkBoxClamp.Checked)
                 P.WriteValue(s_csDriverID, "CLAMP", "false", "");
             else
                 P.WriteValue(s_csDriverID, "CLAMP", "true", "");
-            if (F.checkBoxOnly.Checked.ToString() == "False")
+            if (!F.checkBoxOnly.Checked)
                 P.WriteValue(s_csDriverID, "EffectiveAreaOnly", "false", "");
             else
                 P.WriteValue(s_csDriverID, "EffectiveAreaOnly", "true", "");
-            if (F.checkShowBar.Checked.ToString() == "False")
+            if (!F.checkShowBar.Checked)
                 P.WriteValue(s_csDriverID, "ShowProgressBar", "false", "");
             else
                 P.WriteValue(s_csDriverID, "ShowProgressBar", "true", "");
-            if (F.checkLimitBIN.Checked.ToString() == "False")
+            if (!F.checkLimitBIN.Checked)
                 P.WriteValue(s_csDriverID, "LimitBIN", "false", "");
             else
                 P.WriteValue(s_csDriverID, "LimitBIN", "true", "");
-            if (F.checkSubFrameToFocusMode.Checked.ToString() == "False")
+            if (!F.checkSubFrameToFocusMode.Checked)
                 P.WriteValue(s_csDriverID, "SubFrameToFocusMode", "false", "");
             else
                 P.WriteValue(s_csDriverID, "SubFrameToFocusMode", "true", "");
