@@ -193,7 +193,6 @@ namespace ASCOM.VALVORIX
         string ASCOMDriverVersion = "Ver2.1";
         
         int temperaturePolls = 0;
-        bool isSubFrame = false;
         bool isWrongFocus = false;
         Thread thread;
         Thread threadDownload;
